@@ -1,0 +1,46 @@
+using Xunit;
+
+namespace Obrotro.WebSocketVdaRegistrationTool.Tests
+{
+    public class ArgumentTests
+    {
+        public static string[] GoodArguments(string registrationUrl = "https://localhost:1/register", string userId = "user-1")
+        {
+            return new[]
+            {
+                "-RegistrationUrl:" + registrationUrl, "-RegistrationToken:token-1", "-MachineId:6b1f2a4e-3c5d-4e7f-8a9b-0c1d2e3f4a5b",
+                "-MachineName:cpc-001", "-AzureRegionName:westeurope", "-UserId:" + userId, "-CustomerId:customer-1",
+                "-SiteAddress:wss://site.example", "-VirtualSiteId:site-1"
+            };
+        }
+
+        [Fact]
+        public void HelpPrintsUsageAndExitsSuccess()
+        {
+            var tool = new ToolProcess();
+            Assert.Equal((int)ExitCodes.Success, tool.Run("-help"));
+            Assert.Contains("Usage: WebSocketVdaRegistrationTool.exe -RegistrationUrl:<url>", tool.Output);
+        }
+
+        [Theory]
+        [InlineData("-UserId:user-1", "-CustomerId:customer-1")]
+        [InlineData("-MachineName:cpc-001", "-MachineName:cpc/001")]
+        public void MissingOrMalformedArgumentExitsInvalidArgument(string goodArgument, string replacement)
+        {
+            var tool = new ToolProcess();
+            tool.SetValue(@"SYSTEM\CurrentControlSet\Services\BrokerAgent", "Status", 4);
+            string[] args = GoodArguments();
+            args[System.Array.IndexOf(args, goodArgument)] = replacement;
+            Assert.Equal((int)ExitCodes.InvalidArgument, tool.Run(args));
+            Assert.Contains("Error parsing arguments", tool.Output);
+        }
+
+        [Fact]
+        public void WithoutBrokerAgentServiceExitsBrokerAgentNotFound()
+        {
+            var tool = new ToolProcess();
+            Assert.Equal((int)ExitCodes.BrokerAgentNotFound, tool.Run(GoodArguments()));
+            Assert.Null(tool.GetValue(ToolProcess.WebSocketKey, "PublicKey"));
+        }
+    }
+}
