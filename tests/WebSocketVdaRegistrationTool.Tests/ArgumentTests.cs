@@ -4,12 +4,15 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
 {
     public class ArgumentTests
     {
-        public static string[] GoodArguments(string registrationUrl = "https://localhost:1/register", string userId = "user-1")
+        public const string Token = "token-1", CustomerId = "customer-1", UserId = "user-1";
+        public const string MachineId = "6b1f2a4e-3c5d-4e7f-8a9b-0c1d2e3f4a5b";
+
+        public static string[] GoodArguments(string registrationUrl = "https://localhost:1/register")
         {
             return new[]
             {
-                "-RegistrationUrl:" + registrationUrl, "-RegistrationToken:token-1", "-MachineId:6b1f2a4e-3c5d-4e7f-8a9b-0c1d2e3f4a5b",
-                "-MachineName:cpc-001", "-AzureRegionName:westeurope", "-UserId:" + userId, "-CustomerId:customer-1",
+                "-RegistrationUrl:" + registrationUrl, "-RegistrationToken:" + Token, "-MachineId:" + MachineId,
+                "-MachineName:cpc-001", "-AzureRegionName:westeurope", "-UserId:" + UserId, "-CustomerId:" + CustomerId,
                 "-SiteAddress:wss://site.example", "-VirtualSiteId:site-1"
             };
         }

@@ -11,7 +11,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
     /// Runs the built tool under Mono with a fresh folder standing for the registry
     /// (MONO_REGISTRY_PATH), and reads and writes that folder as Mono lays it out.
     /// </summary>
-    class ToolProcess
+    public class ToolProcess
     {
         public const string WebSocketKey = @"SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket";
 
