@@ -16,7 +16,6 @@ namespace Obrotro.CloudServices.Security.Cryptography
         {
             using (var rsa = new RSACryptoServiceProvider(2048))
             {
-                rsa.PersistKeyInCsp = false;
                 return new KeyPair { PublicKey = rsa.ToXmlString(false), PrivateKey = rsa.ToXmlString(true) };
             }
         }

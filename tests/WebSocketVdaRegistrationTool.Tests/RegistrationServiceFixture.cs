@@ -60,7 +60,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
         public ToolProcess NewTool()
         {
             var tool = new ToolProcess();
-            tool.Environment["XDG_CONFIG_HOME"] = Folder;
+            tool.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
             tool.SetValue(@"SYSTEM\CurrentControlSet\Services\BrokerAgent", "Status", 1);
             tool.CreateKey(ToolProcess.WebSocketKey);
             tool.CreateKey(@"SYSTEM\CurrentControlSet\Control\Obrotro");

@@ -16,7 +16,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
         public const string WebSocketKey = @"SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket";
 
         public readonly string RegistryPath = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid());
-        public readonly Dictionary<string, string> Environment = new Dictionary<string, string>();
+        public readonly Dictionary<string, string> EnvironmentVariables = new Dictionary<string, string>();
 
         public string Output { get; private set; }
 
@@ -31,7 +31,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
                 RedirectStandardInput = true
             };
             startInfo.EnvironmentVariables["MONO_REGISTRY_PATH"] = RegistryPath;
-            foreach (var variable in Environment) startInfo.EnvironmentVariables[variable.Key] = variable.Value;
+            foreach (var variable in EnvironmentVariables) startInfo.EnvironmentVariables[variable.Key] = variable.Value;
             using (Process process = Process.Start(startInfo))
             {
                 var error = process.StandardError.ReadToEndAsync();
