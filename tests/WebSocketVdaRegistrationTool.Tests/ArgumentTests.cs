@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace Obrotro.WebSocketVdaRegistrationTool.Tests
@@ -31,10 +32,8 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
         public void MissingOrMalformedArgumentExitsInvalidArgument(string goodArgument, string replacement)
         {
             var tool = new ToolProcess();
-            tool.SetValue(@"SYSTEM\CurrentControlSet\Services\BrokerAgent", "Status", 4);
-            string[] args = GoodArguments();
-            args[System.Array.IndexOf(args, goodArgument)] = replacement;
-            Assert.Equal((int)ExitCodes.InvalidArgument, tool.Run(args));
+            tool.SetValue(ToolProcess.BrokerAgentKey, "Status", 4);
+            Assert.Equal((int)ExitCodes.InvalidArgument, tool.Run(GoodArguments().Select(a => a.Replace(goodArgument, replacement)).ToArray()));
             Assert.Contains("Error parsing arguments", tool.Output);
         }
 

@@ -61,9 +61,9 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
         {
             var tool = new ToolProcess();
             tool.EnvironmentVariables["XDG_CONFIG_HOME"] = Folder;
-            tool.SetValue(@"SYSTEM\CurrentControlSet\Services\BrokerAgent", "Status", 1);
+            tool.SetValue(ToolProcess.BrokerAgentKey, "Status", 1);
             tool.CreateKey(ToolProcess.WebSocketKey);
-            tool.CreateKey(@"SYSTEM\CurrentControlSet\Control\Obrotro");
+            tool.CreateKey(ToolProcess.ObrotroControlKey);
             return tool;
         }
 

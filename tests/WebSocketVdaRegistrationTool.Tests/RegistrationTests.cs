@@ -8,7 +8,6 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
 {
     public class RegistrationTests : IClassFixture<RegistrationServiceFixture>
     {
-        private const string BrokerAgentKey = @"SYSTEM\CurrentControlSet\Services\BrokerAgent";
         private readonly RegistrationServiceFixture service;
 
         public RegistrationTests(RegistrationServiceFixture service)
@@ -37,8 +36,8 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
             Assert.Equal("S-1-12-1-1797204558-1316961373-487365514-1531592494", tool.GetValue(ToolProcess.WebSocketKey, "VirtualSid"));
             Assert.Equal("1", tool.GetValue(ToolProcess.WebSocketKey, "Enabled"));
             Assert.Equal("1", tool.GetValue(ToolProcess.WebSocketKey, "NonDomainJoinedMode"));
-            Assert.Equal("0", tool.GetValue(@"SYSTEM\CurrentControlSet\Control\Obrotro", "AzureADJoinType"));
-            Assert.Equal("4", tool.GetValue(BrokerAgentKey, "Status"));
+            Assert.Equal("0", tool.GetValue(ToolProcess.ObrotroControlKey, "AzureADJoinType"));
+            Assert.Equal("4", tool.GetValue(ToolProcess.BrokerAgentKey, "Status"));
         }
 
         [Fact]
@@ -77,7 +76,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
             Assert.True(SpinWait.SpinUntil(() => service.Output.Contains("MachineDomainSid " + domainSid), 10000), service.Output);
             Assert.Equal(ArgumentTests.MachineId + "-" + domainSid, tool.GetValue(ToolProcess.WebSocketKey, "VdaHostId"));
             Assert.Equal("0", tool.GetValue(ToolProcess.WebSocketKey, "NonDomainJoinedMode"));
-            Assert.Equal("2", tool.GetValue(@"SYSTEM\CurrentControlSet\Control\Obrotro", "AzureADJoinType"));
+            Assert.Equal("2", tool.GetValue(ToolProcess.ObrotroControlKey, "AzureADJoinType"));
         }
 
         [Theory]

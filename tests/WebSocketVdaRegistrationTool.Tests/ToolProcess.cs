@@ -14,6 +14,8 @@ namespace Obrotro.WebSocketVdaRegistrationTool.Tests
     public class ToolProcess
     {
         public const string WebSocketKey = @"SYSTEM\CurrentControlSet\Services\ObrotroBrokerAgent\WebSocket";
+        public const string BrokerAgentKey = @"SYSTEM\CurrentControlSet\Services\BrokerAgent";
+        public const string ObrotroControlKey = @"SYSTEM\CurrentControlSet\Control\Obrotro";
 
         public readonly string RegistryPath = Path.Combine(Path.GetTempPath(), "registry-" + Guid.NewGuid());
         public readonly Dictionary<string, string> EnvironmentVariables = new Dictionary<string, string>();
