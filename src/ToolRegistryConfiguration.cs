@@ -13,14 +13,15 @@ namespace Obrotro.WebSocketVdaRegistrationTool
         {
             try
             {
-                var rk = OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default)
-                      ?.OpenSubKey(@"SOFTWARE\Obrotro\WebSocketVdaRegistrationTool", false);
+                using (var baseKey = OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default))
+                using (var rk = baseKey?.OpenSubKey(@"SOFTWARE\Obrotro\WebSocketVdaRegistrationTool", false))
+                {
+                    object value = rk?.GetValue("VdaRegistrationViaConnectorEnabled");
 
-                object value = rk?.GetValue("VdaRegistrationViaConnectorEnabled");
+                    Log.Instance.Info($"VdaRegistrationViaConnectorEnabled value: {value}");
 
-                Log.Instance.Info($"VdaRegistrationViaConnectorEnabled value: {value}");
-
-                return value is int intVal && intVal == 1;
+                    return value is int intVal && intVal == 1;
+                }
             }
             catch (Exception ex)
             {
