@@ -243,25 +243,25 @@ namespace Obrotro.WebSocketVdaRegistrationTool
         private void RestartService(string serviceName, bool throwOnException = true)
         {
             Log.Instance.Info("Restart" + serviceName + " - Restart " + serviceName + " service...");
-            using (ServiceController brokerAgent = new ServiceController(serviceName))
+            using (ServiceController service = new ServiceController(serviceName))
             {
                 try
                 {
-                    switch (brokerAgent.Status)
+                    switch (service.Status)
                     {
                         case ServiceControllerStatus.StartPending:
                         case ServiceControllerStatus.Running:
                             // Other states, including StopPending, are not stopped explicitly; the
                             // wait below covers a service that is already stopping.
-                            brokerAgent.Stop();
+                            service.Stop();
                             break;
                         default: break;
                     }
                     // Each wait allows up to one minute and throws
                     // System.ServiceProcess.TimeoutException if the status is not reached.
-                    brokerAgent.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
-                    brokerAgent.Start();
-                    brokerAgent.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
+                    service.Start();
+                    service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                 }
                 catch (Exception ex)
                 {
