@@ -210,8 +210,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool
                     {
                         request.Headers.Add("Obrotro-CorrelationId", CorrelationId);
                     }
-                    StringContent stringContent = new StringContent(jsonString, Encoding.UTF8, "application/json");
-                    request.Content = stringContent;
+                    request.Content = new StringContent(jsonString, Encoding.UTF8, "application/json");
 
                     var response = await client.SendAsync(request);
                     if (!response.IsSuccessStatusCode)
@@ -376,7 +375,7 @@ namespace Obrotro.WebSocketVdaRegistrationTool
             if (string.IsNullOrEmpty(UserId)) throw new ArgumentNullException(nameof(UserId));
 
             // TransactionId is optional, but when present it must parse as a GUID.
-            if (!string.IsNullOrEmpty(TransactionId) && !Guid.TryParse(TransactionId, out var transactionGuid)) throw new ArgumentException(nameof(TransactionId));
+            if (!string.IsNullOrEmpty(TransactionId) && !Guid.TryParse(TransactionId, out _)) throw new ArgumentException(nameof(TransactionId));
         }
 
         private static String GetArgumentParameter(string argument)
